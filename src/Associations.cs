@@ -49,7 +49,7 @@ namespace Zalvavia.ViewerStub
                 using (RegistryKey el = classes.CreateSubKey("." + ext))
                 {
                     using (RegistryKey owp = el.CreateSubKey("OpenWithProgids"))
-                        owp.SetValue(progId, new byte[0], RegistryValueKind.None);
+                        owp.SetValue(progId, new byte[0], RegistryValueKind.Binary);
                     // The default is taken only when no other program claims it, either through
                     // the merged classes default or the user's Explorer choice. This avoids
                     // overwriting the user's existing association.
