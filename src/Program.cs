@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace Zalvavia.ViewerStub
 {
@@ -8,6 +9,11 @@ namespace Zalvavia.ViewerStub
         static void Main(string[] args)
         {
             if (args.Length == 1 && args[0] == "/uninstall") Associations.UnregisterAll();
+            else if (args.Length == 0)
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new FormatWindow());
+            }
         }
     }
 }
