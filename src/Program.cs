@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Zalvavia.ViewerStub
 {
     internal static class Program
     {
+        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+        private static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, int nShowCmd);
+
         [STAThread]
         static void Main(string[] args)
         {
@@ -13,6 +20,30 @@ namespace Zalvavia.ViewerStub
             {
                 Application.EnableVisualStyles();
                 Application.Run(new FormatWindow());
+            }
+            else OpenFile(args[0]);
+        }
+
+        /// <summary>
+        /// Serves the file and its bridge page on loopback. The viewer URL comes from the cached
+        /// catalog, so this never waits on the network.
+        /// </summary>
+        internal static LoopbackServer StartServer(string filePath)
+        {
+            LoopbackServer server = new LoopbackServer(filePath);
+            server.Start();
+            server.PageHtml = BridgePage.Build(FormatCatalog.ViewerUrl(), server.FileUrl, Path.GetFileName(filePath));
+            return server;
+        }
+
+        // Opens the bridge page in the browser and stays until the server has done its work.
+        private static void OpenFile(string filePath)
+        {
+            using (LoopbackServer server = StartServer(filePath))
+            {
+                // As on Windows, ShellExecute returns a value above 32 once the browser started.
+                if (ShellExecute(IntPtr.Zero, "open", server.PageUrl, null, null, 1).ToInt64() <= 32) return;
+                while (!server.ShouldExit()) Thread.Sleep(1000);
             }
         }
     }
