@@ -15,12 +15,9 @@ namespace Zalvavia.ViewerStub
         [STAThread]
         static void Main(string[] args)
         {
-            if (args.Length == 1 && args[0] == "/uninstall") Associations.UnregisterAll();
-            else if (args.Length == 0)
-            {
-                Application.EnableVisualStyles();
-                Application.Run(new FormatWindow());
-            }
+            Application.EnableVisualStyles();
+            if (args.Length == 0) Application.Run(new FormatWindow());
+            else if (args.Length == 1 && args[0] == "/uninstall") Associations.UnregisterAll();
             else OpenFile(args[0]);
         }
 
@@ -36,13 +33,25 @@ namespace Zalvavia.ViewerStub
             return server;
         }
 
-        // Opens the bridge page in the browser and stays until the server has done its work.
+        // Opens the bridge page in the browser, tells the user of formats the catalog added, and
+        // stays until the server has done its work.
         private static void OpenFile(string filePath)
         {
             using (LoopbackServer server = StartServer(filePath))
             {
                 // As on Windows, ShellExecute returns a value above 32 once the browser started.
                 if (ShellExecute(IntPtr.Zero, "open", server.PageUrl, null, null, 1).ToInt64() <= 32) return;
+                // Only after the browser has the page, so opening the file never waits on the network.
+                List<string> added = UpdateCheck.FindNewFormats();
+                if (added != null)
+                {
+                    if (MessageBox.Show("The viewer can now also open:\n\n" + string.Join("\n", added) +
+                            "\n\nChoose the formats to open with it now?", "Zalvavia 3D Viewer",
+                            MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                        Application.Run(new FormatWindow());
+                    // Mono takes closed windows off the screen only while it handles messages.
+                    Application.DoEvents();
+                }
                 while (!server.ShouldExit()) Thread.Sleep(1000);
             }
         }

@@ -51,7 +51,6 @@ namespace Zalvavia.ViewerStub.Tests
                 Assert.Equal(good, Config.Get("CachedCatalog"));
             }
 
-            ServedCatalog.Unreachable();
             Assert.Equal(new[] { "STL Mesh", "STEP Model" }, FormatCatalog.Load().formats.Select(f => f.name));
 
             Config.DeleteAll();

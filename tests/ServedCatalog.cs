@@ -5,12 +5,11 @@ namespace Zalvavia.ViewerStub.Tests
 {
     /// <summary>
     /// Serves a catalog JSON file through a LoopbackServer and points FormatCatalog's endpoint
-    /// (ZALVAVIA_FORMATS_URL) at it; Dispose restores the endpoint test.runsettings gives.
+    /// (ZALVAVIA_FORMATS_URL) at it; Dispose points it at a port nothing listens on.
     /// </summary>
     internal sealed class ServedCatalog : IDisposable
     {
         private readonly string _path = Path.GetTempFileName();
-        private readonly string _previousEndpoint = Environment.GetEnvironmentVariable("ZALVAVIA_FORMATS_URL");
         private readonly LoopbackServer _server;
 
         public ServedCatalog(string json)
@@ -42,7 +41,7 @@ namespace Zalvavia.ViewerStub.Tests
         {
             _server.Dispose();
             File.Delete(_path);
-            Environment.SetEnvironmentVariable("ZALVAVIA_FORMATS_URL", _previousEndpoint);
+            Unreachable();
         }
     }
 }
