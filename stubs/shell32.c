@@ -15,7 +15,7 @@ void SHChangeNotify(int wEventId, unsigned int uFlags, void *dwItem1, void *dwIt
     fprintf(stderr, "shell32 stand-in: SHChangeNotify event 0x%08x\n", (unsigned int)wEventId);
 }
 
-/* Program.OpenFile: hands the URL to xdg-open (which honours BROWSER) without waiting for it.
+/* Program.OpenFile: hands the URL to xdg-open (Debian's xdg-utils) without waiting for it.
  * Like the real one, it returns a value above 32 when that started, and 32 or below when not. */
 intptr_t ShellExecute(void *hwnd, const char *lpOperation, const char *lpFile,
                       const char *lpParameters, const char *lpDirectory, int nShowCmd)
@@ -23,7 +23,7 @@ intptr_t ShellExecute(void *hwnd, const char *lpOperation, const char *lpFile,
     pid_t pid;
     char *argv[] = { "xdg-open", (char *)lpFile, NULL };
     (void)hwnd; (void)lpOperation; (void)lpParameters; (void)lpDirectory; (void)nShowCmd;
-    if (lpFile == NULL || posix_spawnp(&pid, "xdg-open", NULL, NULL, argv, environ) != 0)
+    if (posix_spawnp(&pid, "xdg-open", NULL, NULL, argv, environ) != 0)
         return 2; /* SE_ERR_FNF */
     return 42;
 }
