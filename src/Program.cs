@@ -15,10 +15,14 @@ namespace Zalvavia.ViewerStub
         [STAThread]
         static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            if (args.Length == 0) Application.Run(new FormatWindow());
-            else if (args.Length == 1 && args[0] == "/uninstall") Associations.UnregisterAll();
-            else OpenFile(args[0]);
+            // Only the starts that show a window need a display.
+            if (args.Length == 1 && args[0] == "/uninstall") Associations.UnregisterAll();
+            else if (args.Length > 0) OpenFile(args[0]);
+            else
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new FormatWindow());
+            }
         }
 
         /// <summary>
@@ -45,6 +49,7 @@ namespace Zalvavia.ViewerStub
                 List<string> added = UpdateCheck.FindNewFormats();
                 if (added != null)
                 {
+                    Application.EnableVisualStyles();
                     if (MessageBox.Show("The viewer can now also open:\n\n" + string.Join("\n", added) +
                             "\n\nChoose the formats to open with it now?", "Zalvavia 3D Viewer",
                             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
