@@ -23,9 +23,6 @@ namespace Zalvavia.ViewerStub.Tests
         /// <summary>What the endpoint answers from now on.</summary>
         public string Json { set { File.WriteAllText(_path, value); } }
 
-        /// <summary>Points the endpoint at a port nothing listens on.</summary>
-        public static void Unreachable() { Environment.SetEnvironmentVariable("ZALVAVIA_FORMATS_URL", "http://127.0.0.1:9/api/viewer-formats"); }
-
         public static string Of(params string[] formats)
         {
             return "{ \"viewerUrl\": \"http://127.0.0.1:8765/viewer.html\", \"formats\": [" + string.Join(",", formats) + "] }";
@@ -41,7 +38,7 @@ namespace Zalvavia.ViewerStub.Tests
         {
             _server.Dispose();
             File.Delete(_path);
-            Unreachable();
+            Environment.SetEnvironmentVariable("ZALVAVIA_FORMATS_URL", "http://127.0.0.1:9/api/viewer-formats");
         }
     }
 }
