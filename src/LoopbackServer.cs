@@ -21,8 +21,9 @@ namespace Zalvavia.ViewerStub
         private const int MaxRequestHeaderBytes = 16 * 1024;
         private static readonly TimeSpan IdleAfterServed = TimeSpan.FromMinutes(5);
         /// <summary>
-        /// Shuts down after 15 minutes if the file is never fetched. Once it has been served, it
-        /// stops after 5 quiet minutes.
+        /// Shuts down after 15 minutes if the file is never fetched, once 5 minutes have also been
+        /// quiet (so a first download still in progress is not cut off). Once it has been served,
+        /// it stops after 5 quiet minutes.
         /// </summary>
         private static readonly TimeSpan MaxLifetimeUnserved = TimeSpan.FromMinutes(15);
 
@@ -69,13 +70,14 @@ namespace Zalvavia.ViewerStub
         }
 
         // True once the file was delivered and the server has been quiet for IdleAfterServed,
-        // or the file was never delivered and MaxLifetimeUnserved passed.
+        // or the file was never delivered, MaxLifetimeUnserved passed and the server has been quiet
+        // for IdleAfterServed.
         public bool ShouldExit()
         {
             DateTime utcNow = DateTime.UtcNow;
             // Idle time is measured from the last request or written chunk.
             TimeSpan idle = utcNow - new DateTime(Interlocked.Read(ref _lastActivityUtcTicks), DateTimeKind.Utc);
-            return _served ? idle > IdleAfterServed : utcNow - _startedUtc > MaxLifetimeUnserved;
+            return _served ? idle > IdleAfterServed : utcNow - _startedUtc > MaxLifetimeUnserved && idle > IdleAfterServed;
         }
 
         private void AcceptLoop()
