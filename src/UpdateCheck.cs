@@ -14,9 +14,8 @@ namespace Zalvavia.ViewerStub
             var supported = Config.GetList("AssociatedExtensions");
             if (supported.Count == 0) return null;  // nothing to support, nothing to miss
 
-            string last;
+            string last = Config.Get("LastFormatCheckUtc");
             DateTime checkedAt;
-            last = Config.Get("LastFormatCheckUtc");
             // The stamp is written with the "o" round-trip format and read back as UTC. An
             // unparsable value is treated as never checked.
             if (last != null && DateTime.TryParse(last, CultureInfo.InvariantCulture,
