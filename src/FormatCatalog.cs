@@ -89,7 +89,7 @@ namespace Zalvavia.ViewerStub
                 request.Timeout = 10000;
                 request.ReadWriteTimeout = 10000;
                 request.UserAgent = "PelvaTia-stub/1.0";
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     string json = reader.ReadToEnd();
