@@ -46,14 +46,14 @@ namespace Zalvavia.ViewerStub
                     using (RegistryKey icon = pk.CreateSubKey("DefaultIcon")) icon.SetValue(null, "\"" + ExePath + "\",0");
                     using (RegistryKey cmd = pk.CreateSubKey(@"shell\open\command")) cmd.SetValue(null, "\"" + ExePath + "\" \"%1\"");
                 }
-                using (RegistryKey el = classes.CreateSubKey("." + ext))
+                using (RegistryKey extKey = classes.CreateSubKey("." + ext))
                 {
-                    using (RegistryKey owp = el.CreateSubKey("OpenWithProgids"))
+                    using (RegistryKey owp = extKey.CreateSubKey("OpenWithProgids"))
                         owp.SetValue(progId, new byte[0], RegistryValueKind.Binary);
                     // The default is taken only when no other program claims it, either through
                     // the merged classes default or the user's Explorer choice. This avoids
                     // overwriting the user's existing association.
-                    if (!HasForeignDefault(ext)) el.SetValue(null, progId);
+                    if (!HasForeignDefault(ext)) extKey.SetValue(null, progId);
                 }
             }
         }
@@ -69,23 +69,23 @@ namespace Zalvavia.ViewerStub
             using (RegistryKey classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes", true))
             {
                 if (classes == null) return;
-                using (RegistryKey el = classes.OpenSubKey("." + ext, true))
+                using (RegistryKey extKey = classes.OpenSubKey("." + ext, true))
                 {
-                    if (el != null)
+                    if (extKey != null)
                     {
-                        using (RegistryKey owp = el.OpenSubKey("OpenWithProgids", true))
+                        using (RegistryKey owp = extKey.OpenSubKey("OpenWithProgids", true))
                             if (owp != null && owp.GetValueNames().Contains(progId)) owp.DeleteValue(progId, false);
                         // The default is cleared only if it still points at this app's ProgId. A
                         // default another program set afterwards is kept.
-                        if ((el.GetValue(null) as string) == progId) el.DeleteValue("", false);
+                        if ((extKey.GetValue(null) as string) == progId) extKey.DeleteValue("", false);
                         // The key is reopened after the deletes so the counts reflect what is
                         // left. Empty keys are pruned from the bottom up.
-                        using (RegistryKey owp = el.OpenSubKey("OpenWithProgids"))
-                            if (owp != null && owp.ValueCount == 0 && owp.SubKeyCount == 0) el.DeleteSubKey("OpenWithProgids", false);
+                        using (RegistryKey owp = extKey.OpenSubKey("OpenWithProgids"))
+                            if (owp != null && owp.ValueCount == 0 && owp.SubKeyCount == 0) extKey.DeleteSubKey("OpenWithProgids", false);
                     }
                 }
-                using (RegistryKey el = classes.OpenSubKey("." + ext))
-                    if (el != null && el.ValueCount == 0 && el.SubKeyCount == 0) classes.DeleteSubKey("." + ext, false);
+                using (RegistryKey extKey = classes.OpenSubKey("." + ext))
+                    if (extKey != null && extKey.ValueCount == 0 && extKey.SubKeyCount == 0) classes.DeleteSubKey("." + ext, false);
                 try { classes.DeleteSubKeyTree(progId, false); } catch { }
             }
         }
@@ -97,13 +97,13 @@ namespace Zalvavia.ViewerStub
         /// </summary>
         public static void UnregisterAll()
         {
-            HashSet<string> formats = Config.GetList("AssociatedExtensions");
+            HashSet<string> extensions = Config.GetList("AssociatedExtensions");
             using (RegistryKey classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes"))
                 if (classes != null)
                     foreach (string name in classes.GetSubKeyNames())
                         if (name.StartsWith(ProgIdPrefix, StringComparison.OrdinalIgnoreCase))
-                            formats.Add(name.Substring(ProgIdPrefix.Length));
-            foreach (string f in formats) UnregisterExtension(f);
+                            extensions.Add(name.Substring(ProgIdPrefix.Length));
+            foreach (string ext in extensions) UnregisterExtension(ext);
             Config.DeleteAll();
             NotifyShell();
         }
@@ -118,9 +118,9 @@ namespace Zalvavia.ViewerStub
             string progId = ProgIdFor(ext);
             // ClassesRoot merges machine-wide and per-user classes, so this also sees associations
             // set up for all users.
-            using (RegistryKey el = Registry.ClassesRoot.OpenSubKey("." + ext))
+            using (RegistryKey extKey = Registry.ClassesRoot.OpenSubKey("." + ext))
             {
-                string def = el == null ? null : el.GetValue(null) as string;
+                string def = extKey == null ? null : extKey.GetValue(null) as string;
                 if (!string.IsNullOrEmpty(def) && !string.Equals(def, progId, StringComparison.OrdinalIgnoreCase)) return true;
             }
             using (RegistryKey uc = Registry.CurrentUser.OpenSubKey(
