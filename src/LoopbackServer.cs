@@ -69,15 +69,14 @@ namespace Zalvavia.ViewerStub
             _acceptThread.Start();
         }
 
-        // True once the file was delivered and the server has been quiet for IdleAfterServed,
-        // or the file was never delivered, MaxLifetimeUnserved passed and the server has been quiet
-        // for IdleAfterServed.
+        // True once the server has been quiet for IdleAfterServed and either the file was
+        // delivered or MaxLifetimeUnserved passed.
         public bool ShouldExit()
         {
             DateTime utcNow = DateTime.UtcNow;
             // Idle time is measured from the last request or written chunk.
             TimeSpan idle = utcNow - new DateTime(Interlocked.Read(ref _lastActivityUtcTicks), DateTimeKind.Utc);
-            return _served ? idle > IdleAfterServed : utcNow - _startedUtc > MaxLifetimeUnserved && idle > IdleAfterServed;
+            return idle > IdleAfterServed && (_served || utcNow - _startedUtc > MaxLifetimeUnserved);
         }
 
         private void AcceptLoop()
